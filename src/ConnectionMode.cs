@@ -1,0 +1,8 @@
+namespace BrateVan
+{
+    enum ConnectionMode
+    {
+        Online,
+        Offline
+    }
+}

@@ -1,0 +1,4 @@
+namespace BrateVan
+{
+    public delegate void StatusUpdateDelegate(string status);
+}
