@@ -34,7 +34,7 @@ namespace BrateVan
         public string UpdateUrl;
         public string DateStamp;
 
-        List<Module> _Modules = new List<Module>(); List<Module> Modules { get { return _Modules; } }
+        List<Module> _Modules = new List<Module>(); public List<Module> Modules { get { return _Modules; } }
         FileManager _FM;
 
         public Module GetByID(int id)
