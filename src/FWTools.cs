@@ -102,6 +102,7 @@ namespace BrateVan
 
             byte packetNumber = 0x01;
             int index = 0;
+            int tries = 0;
             if (Data.Length % 128 != 0)
             {
                 throw new ArgumentException("Must be Multiple of 128 bytes");
@@ -121,6 +122,9 @@ namespace BrateVan
             sp.WriteTimeout = sp.ReadTimeout = 2000;
             while (index < Data.Length)
             {
+                // Give up on a packet after 10 tries, as XModem does
+                if (++tries > 10)
+                    throw new TimeoutException("Packet " + packetNumber + " not acknowledged");
                 try
                 {
 
@@ -136,6 +140,7 @@ namespace BrateVan
                         Console.WriteLine("Packet {0} ACK! ({1})", packetNumber, read);
                         index += 128; //next block
                         packetNumber++;
+                        tries = 0;
                     }
                     else
                     {
@@ -153,6 +158,8 @@ namespace BrateVan
             int reply = -1;
             do
             {
+                if (++tries > 10)
+                    throw new TimeoutException("End of transfer not acknowledged");
                 Write(EOT);
                 reply = Read();
             } while (reply != ACK);
@@ -179,6 +186,7 @@ namespace BrateVan
         {
             byte packetNumber = 0x01;
             int index = 0;
+            int tries = 0;
             if (Data.Length % 128 != 0)
             {
                 throw new ArgumentException("Must be Multiple of 128 bytes");
@@ -218,6 +226,9 @@ namespace BrateVan
 
             while (index < Data.Length)
             {
+                // Give up on a packet after 10 tries, as XModem does
+                if (++tries > 10)
+                    throw new TimeoutException("Packet " + packetNumber + " not acknowledged");
                 try
                 {
 
@@ -231,6 +242,7 @@ namespace BrateVan
                         Console.WriteLine("Packet {0} ACK! ({1})", packetNumber, read);
                         index += 128; //next block
                         packetNumber++;
+                        tries = 0;
                     }
                     else
                     {
@@ -251,6 +263,8 @@ namespace BrateVan
             int reply = -1;
             do
             {
+                if (++tries > 10)
+                    throw new TimeoutException("End of transfer not acknowledged");
                 Write(EOT);
                 reply = Read();
             } while (reply != ACK);

@@ -13,6 +13,7 @@ p.add_argument("--rev", type=int, default=5)
 p.add_argument("--baud", type=int, default=19200)
 p.add_argument("--old-bootloader", action="store_true")
 p.add_argument("--in-bootloader", action="store_true")
+p.add_argument("--nak", action="store_true", help="refuses every XModem packet")
 p.add_argument("--save", help="file that gets each firmware image received")
 p.add_argument("--link", help="symlink to the port, e.g. /dev/ttyUSB0")
 args = p.parse_args()
@@ -75,7 +76,7 @@ def receive():
         if b != SOH:
             continue
         packet = take(132)
-        if packet[0] == number & 0xFF and packet[1] == 0xFF - packet[0] and crc16(packet[2:130]) == packet[130] << 8 | packet[131]:
+        if not args.nak and packet[0] == number & 0xFF and packet[1] == 0xFF - packet[0] and crc16(packet[2:130]) == packet[130] << 8 | packet[131]:
             data += packet[2:130]
             number += 1
             send([ACK])

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace BrateVan.Tests
@@ -86,6 +87,24 @@ namespace BrateVan.Tests
             fw.Stop();
 
             Assert.Equal(image, File.ReadAllBytes(this._Saved));
+        }
+
+        [Theory]
+        [InlineData("")]
+        [InlineData(" --old-bootloader")]
+        public void UpdateStopsWhenTheModuleRefusesEveryPacket(string bootloader)
+        {
+            FWTools fw = Connect(StartDevice("--id 66 --baud 19200 --nak" + bootloader), 66, 19200);
+            Task upload = Task.Run(delegate ()
+            {
+                if (fw.StartBootloader() == BootLoaderVer.BL_Old)
+                    fw.UpdateBootloader(this._FM.GetFile("bl66.bin"));
+                fw.UploadXmodemBL102(this._FM.GetFile("m66r6.bin"));
+            });
+
+            Exception ex = Assert.Throws<AggregateException>(() => upload.Wait(30000)).InnerException;
+            Assert.Equal("Packet 1 not acknowledged", ex.Message);
+            fw.Stop();
         }
 
         [Fact]
