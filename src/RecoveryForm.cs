@@ -37,25 +37,37 @@ namespace BrateVan
         void Connect_Click(object sender, EventArgs e)
         {
             string port = this._Port.Text;
+            // Connecting again releases the port of the last connect
+            if (this._FW != null)
+                this._FW.Stop();
+            this._FW = null;
             Form1.Run(this._Status, delegate ()
             {
                 FWTools fw = new FWTools(port, 0, 115200);
                 fw.OnStatusUpdate += Status;
-                if (fw.WaitForBootloader(true) != BootLoaderVer.BL_New)
+                try
+                {
+                    if (fw.WaitForBootloader(true) != BootLoaderVer.BL_New)
+                    {
+                        fw.Stop();
+                        Status("No bootloader answered");
+                        return;
+                    }
+
+                    fw.BootloaderUpdateModuleID();
+                    Module module = this._ModuleData.GetByID(fw.ModuleID);
+                    this.Invoke(new MethodInvoker(delegate ()
+                    {
+                        this._ModuleInfo.Text = module.Description;
+                        this._Revisions.DataSource = module.FirmwareRevisions;
+                    }));
+                    this._FW = fw;
+                }
+                catch
                 {
                     fw.Stop();
-                    Status("No bootloader answered");
-                    return;
+                    throw;
                 }
-
-                fw.BootloaderUpdateModuleID();
-                this._FW = fw;
-                Module module = this._ModuleData.GetByID(fw.ModuleID);
-                this.Invoke(new MethodInvoker(delegate ()
-                {
-                    this._ModuleInfo.Text = module.Description;
-                    this._Revisions.DataSource = module.FirmwareRevisions;
-                }));
                 Status("Bootloader connected");
             });
         }
