@@ -11,7 +11,7 @@ namespace BrateVan
         const byte EOT = 0x04;
         const byte ACK = 0x06;
         const byte NAK = 0x15;
-        const byte CAN = (0x18);
+        const byte CAN = 0x18;
         const byte C = 0x43;
 
         SerialPort sp;
@@ -208,7 +208,7 @@ namespace BrateVan
                 while (true)
                 {
                     byte b = (byte)sp.ReadByte();
-                    if (b == 0x43)
+                    if (b == C)
                     {
                         sw.Stop();
                         
