@@ -53,7 +53,7 @@ namespace BrateVan
 		    for (i=0;i<data.Length;i++)
 		    {
 
-			    crc= crc ^ (int) data[i] << 8;
+			    crc= crc ^ data[i] << 8;
 			    for (int x= 0;x<8;x++)
 				    if ((crc & 0x8000) != 0)
 					    crc = (crc << 1) ^ 0x1021;
@@ -129,7 +129,7 @@ namespace BrateVan
                 {
 
 
-                    string status = String.Format("Uploading bootloader : {0:0.00}%", ((double)index / (double)Data.Length) * 100.0);
+                    string status = String.Format("Uploading bootloader : {0:0.00}%", ((double)index / Data.Length) * 100.0);
                     this.OnStatusUpdate(status);
 
 
@@ -232,7 +232,7 @@ namespace BrateVan
                 try
                 {
 
-                    string status = String.Format("Uploading firmware : {0:0.00}%", ((double)index / (double)Data.Length) * 100.0);
+                    string status = String.Format("Uploading firmware : {0:0.00}%", ((double)index / Data.Length) * 100.0);
                     this.OnStatusUpdate(status);
 
                     SendPacket(packetNumber, Data, index);
