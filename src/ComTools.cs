@@ -12,8 +12,7 @@ namespace BrateVan
 
         private void Status(string status)
         {
-            StatusUpdateDelegate onStatusUpdate = OnStatusUpdate;
-            if (onStatusUpdate != null) onStatusUpdate(status);
+            OnStatusUpdate?.Invoke(status);
         }
 
         // Used to just find the module on the port, not set it, only looks up the Firmware & Module ID

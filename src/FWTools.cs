@@ -114,8 +114,7 @@ namespace BrateVan
             StartSequence[7] = (byte)(Data.Length & 0xff);
             StartSequence[8] = (byte)((Data.Length & 0xff00)>>8);
 
-            byte[] buff = StartSequence;
-            Write(buff);
+            Write(StartSequence);
               
             
 
@@ -172,13 +171,13 @@ namespace BrateVan
         {
             byte[] buff = { 0x56, 0x0D };
             Write( buff);
-            byte b = this.Read();
+            Read();
 
-            b = Read();
+            Read();
             this.ModuleID = Read(); 
-            b = Read();
-            b = Read();
-            b = Read();
+            Read();
+            Read();
+            Read();
 
         }
 
@@ -309,9 +308,7 @@ namespace BrateVan
 
                 sp.ReadTimeout = 10000;
 
-                int i = sp.ReadByte();
-
-                char c = (char)i;
+                char c = (char)sp.ReadByte();
                 if (c == '\r')
                     c = (char)sp.ReadByte();
                 if (c == '\n')
@@ -379,8 +376,7 @@ namespace BrateVan
                 sp.BaudRate = 115200;
                 sp.Open();
 
-                int i = sp.ReadByte();
-                char c = (char)i;
+                char c = (char)sp.ReadByte();
 
 
 
