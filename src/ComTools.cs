@@ -40,7 +40,7 @@ namespace BrateVan
                     int modid = -1;
                     int modrev = -1;
 
-                    bool PortClosed = false;
+                    bool TimedOut = false;
                     try
                     {
 
@@ -52,12 +52,12 @@ namespace BrateVan
                     }
                     catch (TimeoutException)
                     {
-                        PortClosed = true;
+                        TimedOut = true;
                     }
 
                     port.Close();
 
-                    if (PortClosed) Thread.Sleep(2000);
+                    if (TimedOut) Thread.Sleep(2000);
 
                     if (modid != -1)
                     {
